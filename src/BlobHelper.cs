@@ -1,4 +1,3 @@
-using CloudStorage;
 using System;
 using System.IO;
 
