@@ -50,9 +50,8 @@ namespace Garverio.Azure
         {
             var credential = new ClientSecretCredential(keyVaultTenantId, keyVaultClientId, keyVaultSecret);
             var client = new SecretClient(new Uri(keyVaultUri), credential);
-            // The returned task is not awaited, so the method returns before the write finishes
-            // and any failure goes unobserved.
-            client.SetSecretAsync(secretName, value);
+            // The synchronous call returns once the write is done, and a failure reaches the caller.
+            client.SetSecret(secretName, value);
         }
     }
 }
