@@ -74,7 +74,7 @@ namespace Garverio.Azure {
 
       public string GetContainerUri() {
         return CreateStorageAccountFromConnectionString(storageConnectionString)
-                 .CreateCloudBlobClient().BaseUri?.ToString() + "/" +
+                 .CreateCloudBlobClient().BaseUri?.ToString().TrimEnd('/') + "/" +
                containerName +
                "/";
       }
