@@ -471,9 +471,8 @@ namespace Garverio.Azure {
         // progress total.
         m_Blob.FetchAttributes();
 
-        // OpenOrCreate does not truncate, so an existing longer local file keeps its trailing
-        // bytes past the downloaded length.
-        var pstream = new ProgressStream(new FileStream(m_FileName, FileMode.OpenOrCreate,
+        // Create truncates an existing local file, so no bytes past the downloaded length remain.
+        var pstream = new ProgressStream(new FileStream(m_FileName, FileMode.Create,
           FileAccess.Write, FileShare.Read));
         pstream.ProgressChanged += pstream_ProgressChanged;
         pstream.SetLength(m_Blob.Properties.Length);
@@ -500,6 +499,8 @@ namespace Garverio.Azure {
         var state = (BlobTransferAsyncState) result.AsyncState;
         var blob = state.Blob;
         var pstream = (ProgressStream) state.Stream;
+        // The transfer has ended, however it ended: the helper can take the next one.
+        lock (WorkingLock) Working = false;
 
         try {
           // two ways to exit here: success and error
@@ -572,7 +573,7 @@ namespace Garverio.Azure {
         public override long Position
         {
           get => stream.Position;
-          set => stream.Position = value;
+          set => stream.Position = bytesTransferred = value;
         }
 
         public override int Read(byte[] buffer, int offset, int count) {
@@ -598,7 +599,8 @@ namespace Garverio.Azure {
         }
 
         public override long Seek(long offset, SeekOrigin origin) {
-          return stream.Seek(offset, origin);
+          // The count follows the position, so a stream read again after a seek back ends at 100%.
+          return bytesTransferred = stream.Seek(offset, origin);
         }
 
         public override void SetLength(long value) {
