@@ -573,6 +573,7 @@ namespace Garverio.Azure {
         public override long Position
         {
           get => stream.Position;
+          // The count follows the position, so a stream read again after a rewind ends at 100%.
           set => stream.Position = bytesTransferred = value;
         }
 
@@ -599,8 +600,7 @@ namespace Garverio.Azure {
         }
 
         public override long Seek(long offset, SeekOrigin origin) {
-          // The count follows the position, so a stream read again after a seek back ends at 100%.
-          return bytesTransferred = stream.Seek(offset, origin);
+          return stream.Seek(offset, origin);
         }
 
         public override void SetLength(long value) {
