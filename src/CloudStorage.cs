@@ -752,14 +752,20 @@ namespace Garverio.Azure {
         getCloudTableClient().Execute(tableOperation);
       }
 
-      public void Get<T>(string partitionKey) where T : ITableEntity, new() {
+      public List<T> Get<T>(string partitionKey) where T : ITableEntity, new() {
         var query = new TableQuery<T>().Where(
           TableQuery.GenerateFilterCondition("PartitionKey", "eq", partitionKey));
+        return getCloudTableClient().ExecuteQuery(query).ToList();
       }
 
-      public void GetAll(string Key) { }
+      public List<DynamicTableEntity> GetAll(string Key) {
+        return Get<DynamicTableEntity>(Key);
+      }
 
-      public void Delete(string Key) { }
+      public void Delete(string Key) {
+        var cloudTable = getCloudTableClient();
+        foreach (var entity in GetAll(Key)) cloudTable.Execute(TableOperation.Delete(entity));
+      }
     }
 
     #endregion
