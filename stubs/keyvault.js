@@ -46,6 +46,9 @@ function handleSecret(req, res, name, body) {
       'WWW-Authenticate': `Bearer authorization="https://localhost:${port}/${tenant}", resource="https://localhost"`
     });
   }
+  if (!/^[0-9a-zA-Z-]{1,127}$/.test(name)) {
+    return send(res, 400, { error: { code: 'BadParameter', message: 'Secret names hold only letters, digits and dashes.' } });
+  }
   if (req.method === 'PUT') {
     let value;
     try { value = JSON.parse(body).value; } catch (e) { value = undefined; }
