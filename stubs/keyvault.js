@@ -10,8 +10,9 @@ const path = require('path');
 const crypto = require('crypto');
 
 const certDir = process.argv[2];
-const port = Number(process.env.KEYVAULT_PORT || 8443);
-const tenant = process.env.KEYVAULT_TENANT || 'garverio-local';
+const port = 8443;
+// The challenge names this tenant; AZURE_TENANT_ID in the App.config files must be the same.
+const tenant = 'garverio-local';
 const secrets = new Map();
 const tokens = new Set();
 
@@ -27,7 +28,7 @@ function issueToken(req, res, body) {
   }
   const token = crypto.randomBytes(24).toString('hex');
   tokens.add(token);
-  send(res, 200, { token_type: 'Bearer', expires_in: 3600, ext_expires_in: 3600, access_token: token });
+  send(res, 200, { token_type: 'Bearer', expires_in: 3600, access_token: token });
 }
 
 function secretBundle(req, name) {
