@@ -426,11 +426,17 @@ namespace Garverio.Azure {
             throw new Exception(ErrorHelper.PrintKeyAndMessage("Error002", LanguagesResources.Error002));
         }
 
-        // Opens and closes the file once so a missing or locked file fails here, before Working
-        // has any callback to clear it.
-        using (var fs = new FileStream(LocalFile, FileMode.Open, FileAccess.Read))
-          // just to ensure that it exists, let blob storage exceptions fly
-        {
+        // Opens and closes the file once so a missing or locked file fails here; no callback
+        // will clear Working then, so it is cleared before the error goes on.
+        try {
+          using (var fs = new FileStream(LocalFile, FileMode.Open, FileAccess.Read))
+            // just to ensure that it exists, let blob storage exceptions fly
+          {
+          }
+        }
+        catch (Exception) {
+          lock (WorkingLock) Working = false;
+          throw;
         }
 
         asyncOp = AsyncOperationManager.CreateOperation(blob);
@@ -467,18 +473,26 @@ namespace Garverio.Azure {
         m_Blob = blob;
         m_FileName = LocalFile;
 
-        // Attributes are fetched so that Properties.Length holds the blob size used as the
-        // progress total.
-        m_Blob.FetchAttributes();
+        // A missing blob or a local file that cannot be made fails before any callback, so
+        // Working is cleared here before the error goes on.
+        try {
+          // Attributes are fetched so that Properties.Length holds the blob size used as the
+          // progress total.
+          m_Blob.FetchAttributes();
 
-        // Create truncates an existing local file, so no bytes past the downloaded length remain.
-        var pstream = new ProgressStream(new FileStream(m_FileName, FileMode.Create,
-          FileAccess.Write, FileShare.Read));
-        pstream.ProgressChanged += pstream_ProgressChanged;
-        pstream.SetLength(m_Blob.Properties.Length);
+          // Create truncates an existing local file, so no bytes past the downloaded length remain.
+          var pstream = new ProgressStream(new FileStream(m_FileName, FileMode.Create,
+            FileAccess.Write, FileShare.Read));
+          pstream.ProgressChanged += pstream_ProgressChanged;
+          pstream.SetLength(m_Blob.Properties.Length);
 
-        asyncresult = m_Blob.BeginDownloadToStream(pstream, BlobTransferCompletedCallback,
-          new BlobTransferAsyncState(m_Blob, pstream));
+          asyncresult = m_Blob.BeginDownloadToStream(pstream, BlobTransferCompletedCallback,
+            new BlobTransferAsyncState(m_Blob, pstream));
+        }
+        catch (Exception) {
+          lock (WorkingLock) Working = false;
+          throw;
+        }
       }
 
       private void pstream_ProgressChanged(object sender, ProgressChangedEventArgs e) {
@@ -516,14 +530,16 @@ namespace Garverio.Azure {
         }
         catch (StorageException e) {
           // A storage error after CancelAsync is reported as a cancelled completion; any other
-          // storage error is rethrown on the callback thread.
+          // storage error is reported as the completion's error.
           if (state.Cancelled) {
             var aca = new AsyncCompletedEventArgs(null, true, null); // acknowledge the cancel
 
             asyncOp.PostOperationCompleted(e2 => { OnTaskCompleted((AsyncCompletedEventArgs) e2); }, aca);
           }
           else {
-            throw e;
+            var aca = new AsyncCompletedEventArgs(e, false, null);
+
+            asyncOp.PostOperationCompleted(e2 => { OnTaskCompleted((AsyncCompletedEventArgs) e2); }, aca);
           }
         }
       }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Microsoft.WindowsAzure.Storage;
 using Xunit;
 
 namespace Garverio.Azure.Tests
@@ -47,11 +48,13 @@ namespace Garverio.Azure.Tests
         }
 
         [Fact]
-        public void OneHelperUploadsThenDownloadsOverALongerFile()
+        public void OneHelperRunsOneTransferAfterAnother()
         {
             var blob = new CloudStorage.BlobHelper(CloudStorage.GenerateConnectionString(), StorageTests.NewName()).GetCloudBlockBlob("hello.txt");
             var local = Path.GetTempFileName();
             File.WriteAllText(local, "Hello, world!");
+            Assert.Throws<FileNotFoundException>(() => helper.UploadBlobAsync(blob, local + ".missing"));
+            Assert.Throws<StorageException>(() => helper.DownloadBlobAsync(blob, local));
 
             Start(() => helper.UploadBlobAsync(blob, local));
             Assert.True(done.WaitOne(60000));
@@ -64,6 +67,11 @@ namespace Garverio.Azure.Tests
             Assert.True(done.WaitOne(60000));
             Assert.Equal(100, progress.Last());
             Assert.Equal("Hello, world!", File.ReadAllText(local));
+
+            var noContainer = blob.ServiceClient.GetContainerReference(StorageTests.NewName()).GetBlockBlobReference("hello.txt");
+            Start(() => helper.UploadBlobAsync(noContainer, local));
+            Assert.True(done.WaitOne(60000));
+            Assert.IsType<StorageException>(completed.Error);
         }
 
         [Fact]
