@@ -101,25 +101,14 @@ namespace Garverio.Azure {
       }
 
       public void Delete(string fileName) {
-        // Any failure, including a missing blob, is swallowed, so callers cannot tell whether a
-        // delete happened.
-        try {
-          GetCloudBlockBlob(fileName).Delete();
-        }
-        catch (Exception) {
-          // ignored
-        }
+        // Any failure, including a missing blob, reaches the caller.
+        GetCloudBlockBlob(fileName).Delete();
       }
 
       public void Download(string fileName, MemoryStream filestream) {
-        // Failures are swallowed; the stream may be left empty or partly written.
-        try {
-          var blob = GetCloudBlockBlob(fileName);
-          blob.DownloadToStream(filestream);
-        }
-        catch (Exception) {
-          // ignored
-        }
+        // Failures reach the caller, as the stream may be left empty or partly written.
+        var blob = GetCloudBlockBlob(fileName);
+        blob.DownloadToStream(filestream);
       }
 
       public string TemporaryDownloadLink(string fileName, int minutes = 10) {
@@ -159,9 +148,8 @@ namespace Garverio.Azure {
         var index = 0;
         var blobList = new List<BlobItem>();
         foreach (var blobItem in getCloudBlobContainer().ListBlobs()) {
-          // The cast assumes a flat container of block blobs; a directory or page blob entry
-          // throws InvalidCastException.
-          var blob = (CloudBlockBlob) blobItem;
+          // Directory entries of the hierarchical listing are skipped; every kind of blob is listed.
+          if (!(blobItem is CloudBlob blob)) continue;
           var fileData = new BlobItem
           {
             Id = index, Size = blob.Properties.Length, BlobType = blob.GetType().ToString(),
@@ -186,7 +174,7 @@ namespace Garverio.Azure {
           var fileData = new BlobItem
           {
             Id = index, BlobType = blob.BlobType.ToString(), Uri = blob.Uri.ToString(),
-            Name = blob.Name.Replace(blobPrefix, "")
+            Name = blob.Name.Substring(blobPrefix.Length)
           };
           blobList.Add(fileData);
           index++;
@@ -232,10 +220,8 @@ namespace Garverio.Azure {
       }
 
       public long GetSpaceUsed(string containerName) {
-        var container = getCloudBlobContainer();
-        // getCloudBlobContainer has already created the container, so this check passes whenever
-        // creation succeeded. The containerName argument is not used; the helper's own container
-        // is measured.
+        // The named container is measured; one that does not exist uses no space.
+        var container = GetCloudBlobClient().GetContainerReference(containerName.ToLower());
         if (!container.Exists()) {
           return 0;
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Xunit;
 
@@ -72,6 +73,7 @@ namespace Garverio.Azure.Tests
             Assert.Equal("image/png", blob.Properties.ContentType);
             blobs.Delete("pic.png");
             Assert.False(blob.Exists());
+            Assert.Throws<StorageException>(() => blobs.Download("pic.png", new MemoryStream()));
         }
 
         [Fact]
@@ -87,7 +89,8 @@ namespace Garverio.Azure.Tests
         [Fact]
         public void ListingsAndSpaceUsed()
         {
-            var blobs = new CloudStorage.BlobHelper(development, NewName());
+            var container = NewName();
+            var blobs = new CloudStorage.BlobHelper(development, container);
             blobs.Upload(Text("12345"), "7/a.txt");
             blobs.Upload(Text("123"), "7/b.txt");
             blobs.Upload(Text("1"), "8/c.txt");
@@ -97,7 +100,8 @@ namespace Garverio.Azure.Tests
             Assert.Equal(new[] { "a.txt", "b.txt" }, blobs.GetDirectoryFileList(7).Select(f => f.Name));
             Assert.Equal(new[] { "7/a.txt", "7/b.txt" }, blobs.GetFileList("7/").Select(f => f.Name));
             Assert.Equal(new[] { "7/", "8/", "top.txt" }, blobs.GetFileList().Select(f => f.Name));
-            Assert.Equal(11, blobs.GetSpaceUsed(null));
+            Assert.Equal(new[] { "top.txt" }, blobs.GetBlobList().Select(f => f.Name));
+            Assert.Equal(11, blobs.GetSpaceUsed(container));
 
             var flat = new CloudStorage.BlobHelper(development, NewName());
             flat.Upload(Text("12345"), "x.txt");
