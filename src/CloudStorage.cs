@@ -242,24 +242,24 @@ namespace Garverio.Azure {
         // Everything after the first '?' is dropped here and re-attached after the blob id, giving
         // "container/blobId?sas".
         string containerUri = blobContainerSasUri.Split('?')[0];
-        var HttpWebRequest = (HttpWebRequest) WebRequest.Create(
+        var httpWebRequest = (HttpWebRequest) WebRequest.Create(
           string.Format(
             CultureInfo.InvariantCulture,
             "{0}/{1}{2}",
             containerUri,
             blobId,
             sasQueryString));
-        HttpWebRequest.Method = "PUT";
-        HttpWebRequest.Headers.Add("x-ms-blob-type", "BlockBlob");
+        httpWebRequest.Method = "PUT";
+        httpWebRequest.Headers.Add("x-ms-blob-type", "BlockBlob");
         // The whole array is sent in one PUT with x-ms-blob-type BlockBlob, so the content must
         // fit a single Put Blob request.
-        HttpWebRequest.ContentLength = blobSize;
-        using (var stream = HttpWebRequest.GetRequestStream())
+        httpWebRequest.ContentLength = blobSize;
+        using (var stream = httpWebRequest.GetRequestStream())
           stream.Write(binaryContent, 0, blobSize);
 
         // The response is only disposed; a non-success status surfaces as a WebException from
         // GetResponse.
-        using (var response = (HttpWebResponse) HttpWebRequest.GetResponse()) { }
+        using (var response = (HttpWebResponse) httpWebRequest.GetResponse()) { }
       }
 
       public static async Task UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(
@@ -740,7 +740,7 @@ namespace Garverio.Azure {
         this.tableName = tableName;
       }
 
-      private CloudTable getCloudTableClient() {
+      private CloudTable getCloudTable() {
         var cloudTable = CreateStorageAccountFromConnectionString(storageConnectionString).CreateCloudTableClient()
           .GetTableReference(tableName);
         cloudTable.CreateIfNotExists();
@@ -751,13 +751,13 @@ namespace Garverio.Azure {
       public void Insert(ITableEntity tableEntity) {
         var tableOperation = TableOperation.Insert(tableEntity);
 
-        getCloudTableClient().Execute(tableOperation);
+        getCloudTable().Execute(tableOperation);
       }
 
       public List<T> Get<T>(string partitionKey) where T : ITableEntity, new() {
         var query = new TableQuery<T>().Where(
           TableQuery.GenerateFilterCondition("PartitionKey", "eq", partitionKey));
-        return getCloudTableClient().ExecuteQuery(query).ToList();
+        return getCloudTable().ExecuteQuery(query).ToList();
       }
 
       public List<DynamicTableEntity> GetAll(string Key) {
@@ -765,7 +765,7 @@ namespace Garverio.Azure {
       }
 
       public void Delete(string Key) {
-        var cloudTable = getCloudTableClient();
+        var cloudTable = getCloudTable();
         foreach (var entity in GetAll(Key)) cloudTable.Execute(TableOperation.Delete(entity));
       }
     }
