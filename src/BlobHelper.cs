@@ -45,8 +45,7 @@ namespace Garverio.Azure
         {
             // Delete takes the blob id as given, without adding the user folder, so callers pass
             // the full path from GetBlobPath.
-            var blobId = BlobId;
-            this.blobHelper.Delete(blobId);
+            this.blobHelper.Delete(BlobId);
         }
 
         public string TemporaryDownloadLink(string BlobId)

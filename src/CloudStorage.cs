@@ -259,7 +259,7 @@ namespace Garverio.Azure {
 
         // The response is only disposed; a non-success status surfaces as a WebException from
         // GetResponse.
-        using (var response = (HttpWebResponse) httpWebRequest.GetResponse()) { }
+        using (var response = httpWebRequest.GetResponse()) { }
       }
 
       public static async Task UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(
@@ -482,12 +482,10 @@ namespace Garverio.Azure {
       }
 
       private void pstream_ProgressChanged(object sender, ProgressChangedEventArgs e) {
-        BlobTransferProgressChangedEventArgs args = null;
-
         // Integer percentage; 512 of 2048 bytes gives 25. A total length of 0 makes the division
         // produce NaN or infinity before the cast.
         var progressPercentage = (int) ((double) e.BytesRead / e.TotalLength * 100);
-        args = new BlobTransferProgressChangedEventArgs(e.BytesRead, e.TotalLength,
+        var args = new BlobTransferProgressChangedEventArgs(e.BytesRead, e.TotalLength,
           progressPercentage, CalculateSpeed(e.BytesRead), null);
 
         // Posting through the AsyncOperation raises the event on the context captured when the
@@ -498,7 +496,7 @@ namespace Garverio.Azure {
       private void BlobTransferCompletedCallback(IAsyncResult result) {
         var state = (BlobTransferAsyncState) result.AsyncState;
         var blob = state.Blob;
-        var pstream = (ProgressStream) state.Stream;
+        var pstream = state.Stream;
         // The transfer has ended, however it ended: the helper can take the next one.
         lock (WorkingLock) Working = false;
 
