@@ -515,16 +515,11 @@ namespace Garverio.Azure {
         catch (StorageException e) {
           // A storage error after CancelAsync is reported as a cancelled completion; any other
           // storage error is reported as the completion's error.
-          if (state.Cancelled) {
-            var aca = new AsyncCompletedEventArgs(null, true, null); // acknowledge the cancel
+          var aca = state.Cancelled
+            ? new AsyncCompletedEventArgs(null, true, null) // acknowledge the cancel
+            : new AsyncCompletedEventArgs(e, false, null);
 
-            asyncOp.PostOperationCompleted(e2 => { OnTaskCompleted((AsyncCompletedEventArgs) e2); }, aca);
-          }
-          else {
-            var aca = new AsyncCompletedEventArgs(e, false, null);
-
-            asyncOp.PostOperationCompleted(e2 => { OnTaskCompleted((AsyncCompletedEventArgs) e2); }, aca);
-          }
+          asyncOp.PostOperationCompleted(e2 => { OnTaskCompleted((AsyncCompletedEventArgs) e2); }, aca);
         }
       }
 
